@@ -115,10 +115,10 @@ namespace DBInstall
 				ArrayList names = new ArrayList();
 				foreach (Match literal in Regex.Matches(m.Groups[1].Value, Literal))
 				{
-					string[] database = Find(Unquote(literal, 1));
+					string database = Find(Unquote(literal, 1));
 					if (database != null)
 					{
-						names.Add(database[0]);
+						names.Add(database);
 					}
 				}
 				Rows(reply, "name", names);
@@ -171,18 +171,18 @@ namespace DBInstall
 			return m.Groups[group].Value.Replace("''", "'");
 		}
 
-		// name, data file, log file; master is one
-		static string[] Find(string name)
+		// the database's name as recorded, or null; master is one
+		static string Find(string name)
 		{
 			if (name.Equals("master", StringComparison.OrdinalIgnoreCase))
 			{
-				return new string[] { "master", masterFile, "" };
+				return "master";
 			}
 			foreach (string line in File.ReadAllLines(databaseList))
 			{
 				if (line.Split('\t')[0].Equals(name, StringComparison.OrdinalIgnoreCase))
 				{
-					return line.Split('\t');
+					return line.Split('\t')[0];
 				}
 			}
 			return null;
