@@ -162,7 +162,7 @@ namespace DBInstall
                 if (objDel.Name == virtualdir)
                 {
                     DirectoryEntry deVirDir = new DirectoryEntry("IIS://" + iis + "/W3SVC/" + website + "/ROOT");
-                    deVirDir.Invoke("Delete", new Object[] { "IIsVirtualDir", virtualdir });
+                    deVirDir.Invoke("Delete", new Object[] { "IIsWebVirtualDir", virtualdir });
                     deVirDir.CommitChanges();
                 }
             }
@@ -212,7 +212,7 @@ namespace DBInstall
 					dbpath = dbpath.Trim();
 					dbpath=dbpath.Substring(0,dbpath.LastIndexOf("\\"));
 					//生成还原数据库的SQL语句
-					sql="restore database " + QuoteName(Context.Parameters["dbname"]) + " from disk='" + QuoteString(Context.Parameters["targetdir"]) + "Data\\EasyExam.bak' with move 'EasyExam' to '" + QuoteString(dbpath) + "\\" + QuoteString(Context.Parameters["dbname"]) + ".mdf',move 'EasyExam_Log' to '" + QuoteString(dbpath) + "\\" + QuoteString(Context.Parameters["dbname"]) + "_Log.ldf'";
+					sql="restore database " + QuoteName(Context.Parameters["dbname"]) + " from disk='" + QuoteString(Context.Parameters["targetdir"]) + "Data\\EasyExam.bak' with move 'EasyExam' to '" + QuoteString(dbpath) + "\\" + QuoteString(Context.Parameters["dbname"]) + ".mdf',move 'EasyExam_Log' to '" + QuoteString(dbpath) + "\\" + QuoteString(Context.Parameters["dbname"]) + "_Log.ldf',replace";
 					ExecuteSql (dbserver,"master",sql);
 				}
 			}

@@ -50,9 +50,9 @@ namespace System.DirectoryServices
 			{
 				properties["AppRoot"][0] = location;
 			}
-			else if (methodName == "Delete")
+			else if (methodName == "Delete" && Find(Load(), location + "/" + args[1]).Name.Equals(args[0]))
 			{
-				// removes the child key and all below it; the class is not matched
+				// removes the child key of that class and all below it
 				XmlDocument doc = Load();
 				XmlNodeList keys = doc.DocumentElement.SelectNodes("*");
 				for (int i = keys.Count - 1; i >= 0; i--)

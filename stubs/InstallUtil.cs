@@ -79,10 +79,6 @@ namespace DBInstall
 			catch (Exception e)
 			{
 				Console.WriteLine(e.Message);
-				if (e.InnerException != null)
-				{
-					Console.WriteLine(e.InnerException.Message);
-				}
 				foreach (Installer installer in installers)
 				{
 					installer.Rollback(state);

@@ -127,11 +127,16 @@ namespace DBInstall
 			{
 				Rows(reply, "filename", new ArrayList(new string[] { masterFile.Replace('/', '\\') }));
 			}
-			else if ((m = Match(sql, @"restore\s+database\s+" + DbName + @"\s+from\s+disk\s*=\s*" + Literal + @"\s+with\s+move\s+" + Literal + @"\s+to\s+" + Literal + @"\s*,\s*move\s+" + Literal + @"\s+to\s+" + Literal)).Success)
+			else if ((m = Match(sql, @"restore\s+database\s+" + DbName + @"\s+from\s+disk\s*=\s*" + Literal + @"\s+with\s+move\s+" + Literal + @"\s+to\s+" + Literal + @"\s*,\s*move\s+" + Literal + @"\s+to\s+" + Literal + @"(\s*,\s*replace)?")).Success)
 			{
 				if (!File.Exists(Unquote(m, 3).Replace('\\', '/')))
 				{
 					Error(reply, 3201, "Cannot open backup device '" + Unquote(m, 3) + "'. Operating system error 2(The system cannot find the file specified.).");
+					return;
+				}
+				if (Find(Name(m)) != null && !m.Groups[8].Success)
+				{
+					Error(reply, 3154, "The backup set holds a backup of a database other than the existing '" + Name(m) + "' database.");
 					return;
 				}
 				// copies the backup to the data file, makes the log file, and records the database in place of one of the same name
