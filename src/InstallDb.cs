@@ -125,14 +125,11 @@ namespace DBInstall
             string siteid;
             string connstr = string.Format("IIS://{0}/w3svc", HostName);
             DirectoryEntry objRoot = new DirectoryEntry(connstr);
-            DirectoryEntry oChild;
-            foreach (DirectoryEntry oChild_loopVariable in objRoot.Children)
+            foreach (DirectoryEntry oChild in objRoot.Children)
             {
-                oChild = oChild_loopVariable;
-
                 if (oChild.SchemaClassName == "IIsWebServer")
                 {
-                    siteid = oChild.Name.ToString();
+                    siteid = oChild.Name;
                     arr.Add(Convert.ToInt32(siteid));
                 }
             }
